@@ -1,0 +1,217 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using GalroTor;
+using GalroTor.XMLRemoting;
+using Xunit;
+
+namespace XMLRemoting.Tests
+{
+    public class XmlRemotingHostTests
+    {
+        /// <summary>
+        /// to compose an event package
+        /// </summary>
+        static XElement Event(string src, string text)
+        {
+            return new XElement("root", new XElement("Type", "EVENT"), new XElement("Src", src), new XElement("Text", text));
+        }
+
+        /// <summary>
+        /// bounded poll: true as soon as the condition holds, false after about ten seconds
+        /// </summary>
+        static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                if (condition()) { return true; }
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        /// <summary>
+        /// a server host LINKSERVER_HOST that records the texts of the events it receives
+        /// </summary>
+        static XmlRemotingHost Server(int port, List<string> received)
+        {
+            XmlRemotingHost server = new XmlRemotingHost("LINKSERVER_HOST");
+            server.EventReceived += delegate(XElement xmlevent, out bool remove)
+            {
+                remove = true;
+                lock (received) { received.Add((string)xmlevent.Element("Text")); }
+            };
+            server.Start("127.0.0.1", port, false);
+            return server;
+        }
+
+        /// <summary>
+        /// a client host linked to the server: its hello event has reached the server
+        /// </summary>
+        static XmlRemotingHost Client(string name, int port, List<string> serverreceived, bool stop_if_not_connected = false)
+        {
+            XmlRemotingHost client = new XmlRemotingHost(name);
+            client.AppendConnectionToHost("LINKSERVER_HOST", "127.0.0.1", port);
+            client.Start(stop_if_not_connected);
+            XElement result;
+            Assert.True(WaitFor(() => client.SendEventToHost("LINKSERVER_HOST", Event(name, "hello " + name), out result)));
+            Assert.True(WaitFor(() => { lock (serverreceived) { return serverreceived.Contains("hello " + name); } }));
+            return client;
+        }
+
+        /// <summary>
+        /// a handler that records the texts of the events a host receives
+        /// </summary>
+        static void Record(XmlRemotingHost host, List<string> received)
+        {
+            host.EventReceived += delegate(XElement xmlevent, out bool remove)
+            {
+                remove = true;
+                lock (received) { received.Add((string)xmlevent.Element("Text")); }
+            };
+        }
+
+        static bool Has(List<string> received, string text)
+        {
+            return WaitFor(() => { lock (received) { return received.Contains(text); } });
+        }
+
+        [Fact]
+        public void EventsFlowBetweenLinkedHosts()
+        {
+            List<string> serverreceived = new List<string>(), clientreceived = new List<string>();
+            XmlRemotingHost server = Server(47811, serverreceived);
+            XmlRemotingHost client = Client("CLIENT_A", 47811, serverreceived);
+            try
+            {
+                Record(client, clientreceived);
+                XElement result;
+                Assert.True(server.SendEventToHost("CLIENT_A", Event("LINKSERVER_HOST", "to client"), out result));
+                Assert.True(Has(clientreceived, "to client"));
+                Assert.False(server.SendEventToHost("NOBODY", Event("LINKSERVER_HOST", "lost"), out result));
+            }
+            finally
+            {
+                client.Stop();
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void BroadcastReachesEveryLinkedClient()
+        {
+            List<string> serverreceived = new List<string>(), areceived = new List<string>(), breceived = new List<string>();
+            XmlRemotingHost server = Server(47812, serverreceived);
+            XmlRemotingHost clienta = Client("CLIENT_A", 47812, serverreceived);
+            XmlRemotingHost clientb = Client("CLIENT_B", 47812, serverreceived);
+            try
+            {
+                Record(clienta, areceived);
+                Record(clientb, breceived);
+                server.SendBroadcastEvent(Event("LINKSERVER_HOST", "to all"));
+                Assert.True(Has(areceived, "to all"));
+                Assert.True(Has(breceived, "to all"));
+            }
+            finally
+            {
+                clienta.Stop();
+                clientb.Stop();
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void AskComesBackAsTheRepFilledByTheClient()
+        {
+            List<string> serverreceived = new List<string>();
+            XmlRemotingHost server = Server(47813, serverreceived);
+            XmlRemotingHost client = Client("CLIENT_A", 47813, serverreceived);
+            try
+            {
+                client.RepPackage += delegate(ref XElement package) { package.Add(new XElement("Answer", "pong")); };
+                XElement ask = Event("LINKSERVER_HOST", "ping");
+                ask.Element("Type").Value = "ASK";
+                ask.Add(new XElement("Id", 7));
+                XElement result;
+                Assert.True(server.SendEventToHost("CLIENT_A", ask, out result));
+                Assert.NotNull(result);
+                Assert.Equal("REP", (string)result.Element("Type"));
+                Assert.Equal("7", (string)result.Element("Id"));
+                Assert.Equal("pong", (string)result.Element("Answer"));
+            }
+            finally
+            {
+                client.Stop();
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void PackageNotRemovedByItsHandlerStaysQueued()
+        {
+            List<string> serverreceived = new List<string>();
+            XmlRemotingHost server = Server(47814, serverreceived);
+            XmlRemotingHost client = Client("CLIENT_A", 47814, serverreceived);
+            try
+            {
+                client.EventReceived += delegate(XElement xmlevent, out bool remove) { remove = false; };
+                XElement result;
+                Assert.True(server.SendEventToHost("CLIENT_A", Event("LINKSERVER_HOST", "keep me"), out result));
+                Assert.True(WaitFor(() => { lock (client.ReceivedPackagesQueue) { return client.ReceivedPackagesQueue.Any(p => (string)p.Element("Text") == "keep me"); } }));
+            }
+            finally
+            {
+                client.Stop();
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void RemovedLinkTakesNoMoreEvents()
+        {
+            List<string> serverreceived = new List<string>();
+            XmlRemotingHost server = Server(47815, serverreceived);
+            XmlRemotingHost client = Client("CLIENT_A", 47815, serverreceived);
+            try
+            {
+                XElement result;
+                Assert.True(client.RemoveConnectionToHost("LINKSERVER_HOST"));
+                Assert.False(client.SendEventToHost("LINKSERVER_HOST", Event("CLIENT_A", "gone"), out result));
+                Assert.False(client.RemoveConnectionToHost("NOBODY"));
+            }
+            finally
+            {
+                client.Stop();
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void ProcessingDialogClosesWithTheReceivedEvent()
+        {
+            List<string> serverreceived = new List<string>();
+            XmlRemotingHost server = Server(47816, serverreceived);
+            XmlRemotingHost client = Client("CLIENT_A", 47816, serverreceived);
+            try
+            {
+                frmProcessing form = new frmProcessing(client, "EVENT");
+                XElement result;
+                form.Shown += delegate { server.SendEventToHost("CLIENT_A", Event("LINKSERVER_HOST", "done"), out result); };
+                System.Windows.Forms.Timer timeout = new System.Windows.Forms.Timer { Interval = 10000 };
+                timeout.Tick += delegate { form.Close(); };
+                timeout.Start();
+                Assert.Equal(DialogResult.OK, form.ShowDialog());
+                timeout.Stop();
+                Assert.Equal("done", (string)form.Result.Element("Text"));
+            }
+            finally
+            {
+                client.Stop();
+                server.Stop();
+            }
+        }
+    }
+}
