@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -209,6 +210,37 @@ namespace XMLRemoting.Tests
             }
             finally
             {
+                client.Stop();
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void ClientThatStopsWhenUnlinkedLinksAtOnce()
+        {
+            List<string> serverreceived = new List<string>();
+            XmlRemotingHost server = Server(47817, serverreceived);
+            XmlRemotingHost client = new XmlRemotingHost("CLIENT_A");
+            TcpClient slowpeer = null;
+            try
+            {
+                // a peer that sends its HOST package late holds the server's handshake, so the client's waits too
+                Assert.True(WaitFor(() => { try { slowpeer = new TcpClient("127.0.0.1", 47817); return true; } catch (SocketException) { return false; } }));
+                client.AppendConnectionToHost("LINKSERVER_HOST", "127.0.0.1", 47817);
+                client.Start(true);
+                Thread.Sleep(300);
+                slowpeer.Client.Send(XmlRemotingHost.GetHOSTPackage("SLOW_PEER"));
+                byte[] buffer = null;
+                Assert.True(slowpeer.Client.Poll(5000000, SelectMode.SelectRead));
+                Assert.Equal("LINKSERVER_HOST", (string)XmlRemotingHost.ReadPackage(slowpeer.Client, ref buffer).Element("HOST"));
+                XElement result;
+                Assert.True(client.SendEventToHost("LINKSERVER_HOST", Event("CLIENT_A", "linked"), out result));
+                Assert.True(Has(serverreceived, "linked"));
+                Assert.True(client.IsConnected);
+            }
+            finally
+            {
+                if (slowpeer != null) { slowpeer.Close(); }
                 client.Stop();
                 server.Stop();
             }

@@ -77,6 +77,7 @@ namespace GalroTor.XMLRemoting
                         Disconnect();
                         return false;
                     }
+                    Client.Poll(5000000, SelectMode.SelectRead);
                     XElement xmlpkt = XmlRemotingHost.ReadPackage(Client, ref Buffer);
                     if (xmlpkt == null)
                     {

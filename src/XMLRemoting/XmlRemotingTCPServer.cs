@@ -141,6 +141,7 @@ namespace GalroTor.XMLRemoting
                     client.IOControl(IOControlCode.KeepAliveValues, inOptionValues, outOptionValues);
                     byte[] buf = null;
                     // reading package
+                    client.Poll(5000000, SelectMode.SelectRead);
                     XElement xmlpkt = XmlRemotingHost.ReadPackage(client, ref buf);
                     if (xmlpkt == null)
                     {
