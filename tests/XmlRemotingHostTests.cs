@@ -245,5 +245,31 @@ namespace XMLRemoting.Tests
                 server.Stop();
             }
         }
+
+        [Fact]
+        public void PackagesArrivingTogetherAllReachTheServerInOrder()
+        {
+            List<string> serverreceived = new List<string>();
+            XmlRemotingHost server = Server(47818, serverreceived);
+            XmlRemotingHost clienta = Client("CLIENT_A", 47818, serverreceived);
+            XmlRemotingHost clientb = Client("CLIENT_B", 47818, serverreceived);
+            try
+            {
+                List<string> sent = Enumerable.Range(0, 20).Select(i => "event " + i).ToList();
+                XElement result;
+                foreach (string text in sent)
+                {
+                    Assert.True(clienta.SendEventToHost("LINKSERVER_HOST", Event("CLIENT_A", text), out result));
+                }
+                Assert.True(WaitFor(() => { lock (serverreceived) { return serverreceived.Count(t => t.StartsWith("event ")) == 20; } }));
+                Assert.Equal(sent, serverreceived.Where(t => t.StartsWith("event ")));
+            }
+            finally
+            {
+                clienta.Stop();
+                clientb.Stop();
+                server.Stop();
+            }
+        }
     }
 }

@@ -164,17 +164,19 @@ namespace GalroTor.XMLRemoting
         public static XElement ReadPackage(Socket client, ref byte[] buffer)
         {
             if (!client.Connected) { return null; }
+            int terminator = 0;
             if ((buffer != null) && (buffer.Length > 0))
-            { }
+            {
+                terminator = Array.IndexOf(buffer, (byte)0) + 1;
+            }
             else
             {
                 if (!client.Poll(5000, SelectMode.SelectRead)) { return null; }
             }
-            int terminator = 0;
             try
             {
-                bool isterminated = false;
-                while (client.Poll(5000, SelectMode.SelectRead))
+                bool isterminated = terminator > 0;
+                while (!isterminated && client.Poll(5000, SelectMode.SelectRead))
                 {
                     bool error = client.Poll(0, SelectMode.SelectError);
                     bool connected = client.Connected && (client.Available > 0);
