@@ -271,5 +271,27 @@ namespace XMLRemoting.Tests
                 server.Stop();
             }
         }
+
+        [Fact]
+        public void StoppedServerStopsListeningAndStartsAgain()
+        {
+            List<string> serverreceived = new List<string>();
+            XmlRemotingHost server = Server(47819, serverreceived);
+            XmlRemotingHost clienta = Client("CLIENT_A", 47819, serverreceived);
+            XmlRemotingHost clientb = null;
+            try
+            {
+                clienta.Stop();
+                server.Stop();
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 47819).Close());
+                server.Start("127.0.0.1", 47819, false);
+                clientb = Client("CLIENT_B", 47819, serverreceived);
+            }
+            finally
+            {
+                if (clientb != null) { clientb.Stop(); }
+                server.Stop();
+            }
+        }
     }
 }

@@ -24,6 +24,7 @@ namespace GalroTor.XMLRemoting
         private int serverPort;
         private Thread threadDataExchange = null;
         private ManualResetEvent shutdownDataExchangeEvent = null;
+        private TcpListener listener = null;
         /// <summary>
         /// constructor
         /// </summary>
@@ -112,7 +113,7 @@ namespace GalroTor.XMLRemoting
                     }
                 }
 
-                TcpListener listener = new TcpListener(currentHost, serverPort);
+                listener = new TcpListener(currentHost, serverPort);
                 listener.Start();
 
                 server = listener.Server;
@@ -135,7 +136,9 @@ namespace GalroTor.XMLRemoting
 
                 while (!shutdownDataExchangeEvent.WaitOne(0, true))
                 {
-                    Socket client = server.Accept();
+                    Socket client = null;
+                    try { client = server.Accept(); }
+                    catch { break; }
                     client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
                     client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                     client.IOControl(IOControlCode.KeepAliveValues, inOptionValues, outOptionValues);
@@ -196,6 +199,8 @@ namespace GalroTor.XMLRemoting
         /// </summary>
         internal void Stop()
         {
+            if (shutdownDataExchangeEvent != null) { shutdownDataExchangeEvent.Set(); }
+            if (listener != null) { listener.Stop(); }
             isStarted = false;
         }
         private bool isStarted;
