@@ -40,11 +40,7 @@ namespace XMLRemoting.Tests
         static XmlRemotingHost Server(int port, List<string> received)
         {
             XmlRemotingHost server = new XmlRemotingHost("LINKSERVER_HOST");
-            server.EventReceived += delegate(XElement xmlevent, out bool remove)
-            {
-                remove = true;
-                lock (received) { received.Add((string)xmlevent.Element("Text")); }
-            };
+            Record(server, received);
             server.Start("127.0.0.1", port, false);
             return server;
         }
@@ -52,14 +48,14 @@ namespace XMLRemoting.Tests
         /// <summary>
         /// a client host linked to the server: its hello event has reached the server
         /// </summary>
-        static XmlRemotingHost Client(string name, int port, List<string> serverreceived, bool stop_if_not_connected = false)
+        static XmlRemotingHost Client(string name, int port, List<string> serverreceived)
         {
             XmlRemotingHost client = new XmlRemotingHost(name);
             client.AppendConnectionToHost("LINKSERVER_HOST", "127.0.0.1", port);
-            client.Start(stop_if_not_connected);
+            client.Start(false);
             XElement result;
             Assert.True(WaitFor(() => client.SendEventToHost("LINKSERVER_HOST", Event(name, "hello " + name), out result)));
-            Assert.True(WaitFor(() => { lock (serverreceived) { return serverreceived.Contains("hello " + name); } }));
+            Assert.True(Has(serverreceived, "hello " + name));
             return client;
         }
 
@@ -75,6 +71,9 @@ namespace XMLRemoting.Tests
             };
         }
 
+        /// <summary>
+        /// bounded poll for a recorded text
+        /// </summary>
         static bool Has(List<string> received, string text)
         {
             return WaitFor(() => { lock (received) { return received.Contains(text); } });
