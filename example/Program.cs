@@ -44,8 +44,10 @@ namespace XMLRemotingExample
             }
             Console.WriteLine("REP: " + (result == null ? "none" : result.ToString(SaveOptions.DisableFormatting)));
 
-            frmProcessing form = new frmProcessing(client, "EVENT");
-            form.Shown += delegate { server.SendBroadcastEvent(Package("EVENT", "LINKSERVER_HOST", "broadcast")); };
+            frmProcessing form = new frmProcessing(client, "DONE");
+            XElement done = Package("EVENT", "LINKSERVER_HOST", "broadcast");
+            done.Add(new XElement("Cmd", "DONE"));
+            form.Shown += delegate { server.SendBroadcastEvent(done); };
             DialogResult dialogresult = form.ShowDialog();
             Console.WriteLine("dialog: " + dialogresult + " " + (form.Result == null ? "none" : form.Result.ToString(SaveOptions.DisableFormatting)));
 

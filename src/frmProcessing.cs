@@ -22,7 +22,7 @@ namespace GalroTor
 
         void clientHost_EventReceived(XElement xmlevent, out bool remove)
         {
-            remove = true;
+            remove = (string)xmlevent.Element("Cmd") == _wait_rec_command;
             if (remove)
             {
                 _result = xmlevent;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -89,8 +90,8 @@ namespace XMLRemoting.Tests
             {
                 Record(client, clientreceived);
                 XElement result;
-                Assert.True(server.SendEventToHost("CLIENT_A", Event("LINKSERVER_HOST", "to client"), out result));
-                Assert.True(Has(clientreceived, "to client"));
+                Assert.True(server.SendEventToHost("CLIENT_A", Event("LINKSERVER_HOST", "to client: grüße"), out result));
+                Assert.True(Has(clientreceived, "to client: grüße"));
                 Assert.False(server.SendEventToHost("NOBODY", Event("LINKSERVER_HOST", "lost"), out result));
             }
             finally
@@ -157,10 +158,17 @@ namespace XMLRemoting.Tests
             XmlRemotingHost client = Client("CLIENT_A", 47814, serverreceived);
             try
             {
-                client.EventReceived += delegate(XElement xmlevent, out bool remove) { remove = false; };
+                List<string> handled = new List<string>();
+                client.EventReceived += delegate(XElement xmlevent, out bool remove)
+                {
+                    remove = (string)xmlevent.Element("Text") == "drop me";
+                    lock (handled) { handled.Add((string)xmlevent.Element("Text")); }
+                };
                 XElement result;
                 Assert.True(server.SendEventToHost("CLIENT_A", Event("LINKSERVER_HOST", "keep me"), out result));
-                Assert.True(WaitFor(() => { lock (client.ReceivedPackagesQueue) { return client.ReceivedPackagesQueue.Any(p => (string)p.Element("Text") == "keep me"); } }));
+                Assert.True(server.SendEventToHost("CLIENT_A", Event("LINKSERVER_HOST", "drop me"), out result));
+                Assert.True(Has(handled, "drop me"));
+                lock (client.ReceivedPackagesQueue) { Assert.Equal(new[] { "keep me" }, client.ReceivedPackagesQueue.Select(p => (string)p.Element("Text"))); }
             }
             finally
             {
@@ -197,9 +205,14 @@ namespace XMLRemoting.Tests
             XmlRemotingHost client = Client("CLIENT_A", 47816, serverreceived);
             try
             {
-                frmProcessing form = new frmProcessing(client, "EVENT");
-                XElement result;
-                form.Shown += delegate { server.SendEventToHost("CLIENT_A", Event("LINKSERVER_HOST", "done"), out result); };
+                frmProcessing form = new frmProcessing(client, "DONE");
+                XElement result, done = Event("LINKSERVER_HOST", "done");
+                done.Add(new XElement("Cmd", "DONE"));
+                form.Shown += delegate
+                {
+                    server.SendEventToHost("CLIENT_A", Event("LINKSERVER_HOST", "other"), out result);
+                    server.SendEventToHost("CLIENT_A", done, out result);
+                };
                 System.Windows.Forms.Timer timeout = new System.Windows.Forms.Timer { Interval = 10000 };
                 timeout.Tick += delegate { form.Close(); };
                 timeout.Start();
@@ -252,6 +265,7 @@ namespace XMLRemoting.Tests
             XmlRemotingHost server = Server(47818, serverreceived);
             XmlRemotingHost clienta = Client("CLIENT_A", 47818, serverreceived);
             XmlRemotingHost clientb = Client("CLIENT_B", 47818, serverreceived);
+            TcpClient splitpeer = null;
             try
             {
                 List<string> sent = Enumerable.Range(0, 20).Select(i => "event " + i).ToList();
@@ -262,9 +276,21 @@ namespace XMLRemoting.Tests
                 }
                 Assert.True(WaitFor(() => { lock (serverreceived) { return serverreceived.Count(t => t.StartsWith("event ")) == 20; } }));
                 Assert.Equal(sent, serverreceived.Where(t => t.StartsWith("event ")));
+                // a package that arrives in two segments is read whole
+                splitpeer = new TcpClient("127.0.0.1", 47818);
+                splitpeer.Client.Send(XmlRemotingHost.GetHOSTPackage("SPLIT_PEER"));
+                byte[] buffer = null;
+                Assert.True(splitpeer.Client.Poll(5000000, SelectMode.SelectRead));
+                Assert.NotNull(XmlRemotingHost.ReadPackage(splitpeer.Client, ref buffer));
+                byte[] split = Encoding.UTF8.GetBytes(Event("SPLIT_PEER", "split").ToString() + (char)0);
+                splitpeer.Client.Send(split, 0, 10, SocketFlags.None);
+                Thread.Sleep(100);
+                splitpeer.Client.Send(split, 10, split.Length - 10, SocketFlags.None);
+                Assert.True(Has(serverreceived, "split"));
             }
             finally
             {
+                if (splitpeer != null) { splitpeer.Close(); }
                 clienta.Stop();
                 clientb.Stop();
                 server.Stop();

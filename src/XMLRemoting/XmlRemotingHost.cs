@@ -41,7 +41,7 @@ namespace GalroTor.XMLRemoting
         /// </summary>
         /// <param name="receivePackage">received xml package </param>
         /// <param name="sender">XmlRemotingTCPConnection where the package has been read</param>
-        /// <param name="remove">if true then package will be removed from received packages queue</param>
+        /// <param name="remove">if true then package won't be kept in received packages queue</param>
         private void OnEventReceived(XElement receivePackage, XmlRemotingTCPConnection sender, out bool remove)
         {
             remove = false;
@@ -129,7 +129,7 @@ namespace GalroTor.XMLRemoting
         public static bool WritePackage(XElement package, Socket client)
         {
             if ((client == null) || !client.Connected || !client.Poll(5000, SelectMode.SelectWrite)) { return false; }
-            byte[] buf = Encoding.Default.GetBytes(package.ToString() + (char)0);
+            byte[] buf = Encoding.UTF8.GetBytes(package.ToString() + (char)0);
             try
             {
                 client.Send(buf);
@@ -173,9 +173,9 @@ namespace GalroTor.XMLRemoting
             {
                 if (!client.Poll(5000, SelectMode.SelectRead)) { return null; }
             }
+            bool isterminated = terminator > 0;
             try
             {
-                bool isterminated = terminator > 0;
                 while (!isterminated && client.Poll(5000, SelectMode.SelectRead))
                 {
                     bool error = client.Poll(0, SelectMode.SelectError);
@@ -191,7 +191,7 @@ namespace GalroTor.XMLRemoting
                     if (buffer == null) { buffer = new byte[avail]; }
                     else { Array.Resize(ref buffer, buffer.Length + avail); }
                     client.Receive(buffer, buflen, avail, SocketFlags.None);
-                    int i = terminator;
+                    int i = buflen;
                     for (; i < buffer.Length; i++)
                     {
                         byte b = buffer[i];
@@ -209,7 +209,7 @@ namespace GalroTor.XMLRemoting
             {
                 return null;
             }
-            if (terminator == 0) { return null; }
+            if (!isterminated) { return null; }
             XElement xmlpkt =null;
             string packet = Encoding.UTF8.GetString(buffer, 0, terminator - 1);
             try
@@ -268,9 +268,9 @@ namespace GalroTor.XMLRemoting
                 server = null;
             }
 
+            shutdownDataExchangeEvent = new ManualResetEvent(false);
             threadDataExchange = new Thread(delegate()
             {
-                shutdownDataExchangeEvent = new ManualResetEvent(false);
                 XmlRemotingTCPConnection[] connections = null;
                 
                 while (!shutdownDataExchangeEvent.WaitOne(0, true))
@@ -307,12 +307,11 @@ namespace GalroTor.XMLRemoting
                         {
                             lock (ReceivedPackagesQueue)
                             {
-                                ReceivedPackagesQueue.Enqueue(package);
                                 bool remove = false;
                                 OnEventReceived(package, connection,out remove);
-                                if (remove)
+                                if (!remove)
                                 {
-                                    ReceivedPackagesQueue.Dequeue();
+                                    ReceivedPackagesQueue.Enqueue(package);
                                 }
                             }
                         }
@@ -343,8 +342,8 @@ namespace GalroTor.XMLRemoting
                     {
                         connection.Disconnect();
                     }
+                    Connections.Clear();
                 }
-                Connections.Clear();
                 return;
             });
 
@@ -359,7 +358,7 @@ namespace GalroTor.XMLRemoting
         public void Stop()
         {
             if (shutdownDataExchangeEvent != null) { shutdownDataExchangeEvent.Set(); }
-            if (threadDataExchange != null) { threadDataExchange.Join(10000); }
+            if ((threadDataExchange != null) && (threadDataExchange != Thread.CurrentThread)) { threadDataExchange.Join(10000); }
         }
 
         /// <summary>

@@ -111,7 +111,7 @@ namespace GalroTor.XMLRemoting
         /// </summary>
         public void Disconnect()
         {
-            if (IsConnected) { Client.Close(); }
+            if (Client != null) { Client.Close(); }
             Client = null;
         }
 

@@ -93,10 +93,9 @@ namespace GalroTor.XMLRemoting
         /// </summary>
         internal void Start()
         {
+            shutdownDataExchangeEvent = new ManualResetEvent(false);
             threadDataExchange = new Thread(delegate()
             {
-                shutdownDataExchangeEvent = new ManualResetEvent(false);
-
                 Socket server = null;
                 if ((serverHost == null) || (serverPort == 0)) { return; } // not server
 
@@ -120,8 +119,8 @@ namespace GalroTor.XMLRemoting
 
                 //write the keepalive setting
                 tcp_keepalive keepAlive = new tcp_keepalive();
-                keepAlive.keepaliveinterval = 10; 
-                keepAlive.keepalivetime = 1;  
+                keepAlive.keepaliveinterval = 10000; 
+                keepAlive.keepalivetime = 1000;  
                 keepAlive.onoff = 1;
                 int size = Marshal.SizeOf(keepAlive);
                 byte[] inOptionValues = new byte[size];
@@ -138,54 +137,62 @@ namespace GalroTor.XMLRemoting
                 {
                     Socket client = null;
                     try { client = server.Accept(); }
-                    catch { break; }
-                    client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
-                    client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
-                    client.IOControl(IOControlCode.KeepAliveValues, inOptionValues, outOptionValues);
-                    byte[] buf = null;
-                    // reading package
-                    client.Poll(5000000, SelectMode.SelectRead);
-                    XElement xmlpkt = XmlRemotingHost.ReadPackage(client, ref buf);
-                    if (xmlpkt == null)
+                    catch { continue; }
+                    try
                     {
-                        client.Close();
-                        continue;
-                    }
-                    XElement xml_type = xmlpkt.Elements("Type").FirstOrDefault();
-                    if (xml_type == null)
-                    {
-                        client.Close();
-                        continue;
-                    }
-                    if (xml_type.Value == "HOST")
-                    {
-                        XElement xml_host_name = xmlpkt.Elements("HOST").FirstOrDefault();
-                        if (xml_host_name == null)
+                        client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
+                        client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
+                        client.IOControl(IOControlCode.KeepAliveValues, inOptionValues, outOptionValues);
+                        byte[] buf = null;
+                        // reading package
+                        client.Poll(5000000, SelectMode.SelectRead);
+                        XElement xmlpkt = XmlRemotingHost.ReadPackage(client, ref buf);
+                        if (xmlpkt == null)
                         {
                             client.Close();
                             continue;
                         }
-                        byte[] hostname_pkt = XmlRemotingHost.GetHOSTPackage(Host.HostName);
-                        if (!client.Poll(5000, SelectMode.SelectWrite) || client.Send(hostname_pkt) == 0)
+                        XElement xml_type = xmlpkt.Elements("Type").FirstOrDefault();
+                        if (xml_type == null)
                         {
                             client.Close();
                             continue;
                         }
-                        XmlRemotingTCPConnection connection = new XmlRemotingTCPConnection(Host, xml_host_name.Value, null, 0);
-                        connection.Buffer = buf;
-                        connection.Client = client;
-
-                        lock (Host.Connections)
+                        if (xml_type.Value == "HOST")
                         {
-                            if (Host.Connections.ContainsKey(xml_host_name.Value))
+                            XElement xml_host_name = xmlpkt.Elements("HOST").FirstOrDefault();
+                            if (xml_host_name == null)
                             {
-                                Host.Connections[xml_host_name.Value].Disconnect();
-                                Host.Connections.Remove(xml_host_name.Value);
+                                client.Close();
+                                continue;
                             }
-                            Host.Connections.Add(xml_host_name.Value, connection);
+                            byte[] hostname_pkt = XmlRemotingHost.GetHOSTPackage(Host.HostName);
+                            if (!client.Poll(5000, SelectMode.SelectWrite) || client.Send(hostname_pkt) == 0)
+                            {
+                                client.Close();
+                                continue;
+                            }
+                            XmlRemotingTCPConnection connection = new XmlRemotingTCPConnection(Host, xml_host_name.Value, null, 0);
+                            connection.Buffer = buf;
+                            connection.Client = client;
+
+                            lock (Host.Connections)
+                            {
+                                if (Host.Connections.ContainsKey(xml_host_name.Value))
+                                {
+                                    Host.Connections[xml_host_name.Value].Disconnect();
+                                    Host.Connections.Remove(xml_host_name.Value);
+                                }
+                                Host.Connections.Add(xml_host_name.Value, connection);
+                            }
                         }
+                    }
+                    catch
+                    {
+                        client.Close();
                     }
                 }
+                listener.Stop();
                 return;
             });
             // create possibility to stop the received data exchange thread if application exits
