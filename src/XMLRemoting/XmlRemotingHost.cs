@@ -287,7 +287,7 @@ namespace GalroTor.XMLRemoting
                     foreach (XmlRemotingTCPConnection connection in connections)
                     {
                         Thread.Sleep(5); 
-                        if ( ((!connection.IsConnected) && (!connection.Connected())) || (connection.Client == null))
+                        if ( ((!connection.IsConnected) && (!connection.Connect())) || (connection.Client == null))
                         {
                             if (stop_if_not_connected)
                             {

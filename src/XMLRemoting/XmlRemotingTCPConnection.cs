@@ -43,7 +43,7 @@ namespace GalroTor.XMLRemoting
         /// to connect to the server
         /// </summary>
         /// <returns>true - connected ok false - failed</returns>
-        public bool Connected()
+        public bool Connect()
         {
             lockConnect.WaitOne();
             try
@@ -147,7 +147,7 @@ namespace GalroTor.XMLRemoting
         {
             result = null;
             if (package == null) { return false; }
-            if (!IsConnected && !Connected()) { return false; }
+            if (!IsConnected && !Connect()) { return false; }
 
             lock (packagesQueue)
             {
