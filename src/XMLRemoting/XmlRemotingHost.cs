@@ -151,10 +151,6 @@ namespace GalroTor.XMLRemoting
             if ((client == null) || !client.IsConnected) { return null; }
             return ReadPackage(client.Client, ref client.Buffer);
         }
-        private void ConnectCallback(IAsyncResult ar)
-        {
-            Socket client = (Socket)ar.AsyncState;
-        }
         /// <summary>
         /// to read package from the connection
         /// </summary>
