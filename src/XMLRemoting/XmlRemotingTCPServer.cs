@@ -71,13 +71,13 @@ namespace GalroTor.XMLRemoting
 
                 for (int i = 0; i < keepalive_parameters.Length; i++)
                 {
-                    input[(i * 4) + 3] = (byte)(keepalive_parameters[i] >> 24 & 0xFF);
-                    input[(i * 4) + 2] = (byte)(keepalive_parameters[i] >> 16 & 0xFF);
-                    input[(i * 4) + 1] = (byte)(keepalive_parameters[i] >> 8 & 0xFF);
-                    input[(i * 4) + 0] = (byte)(keepalive_parameters[i] >> 0 & 0xFF);
+                    input[(i * bytesperlong) + 3] = (byte)(keepalive_parameters[i] >> 24 & 0xFF);
+                    input[(i * bytesperlong) + 2] = (byte)(keepalive_parameters[i] >> 16 & 0xFF);
+                    input[(i * bytesperlong) + 1] = (byte)(keepalive_parameters[i] >> 8 & 0xFF);
+                    input[(i * bytesperlong) + 0] = (byte)(keepalive_parameters[i] >> 0 & 0xFF);
                 }
 
-                byte[] output = BitConverter.GetBytes((int)(0));
+                byte[] output = BitConverter.GetBytes(0);
 
                 sock.IOControl(IOControlCode.KeepAliveValues, input, output);
             }
@@ -129,7 +129,7 @@ namespace GalroTor.XMLRemoting
                 Marshal.Copy(keepAlivePtr, inOptionValues, 0, size);
                 Marshal.FreeHGlobal(keepAlivePtr);
 
-                byte[] outOptionValues = BitConverter.GetBytes((int)(0));
+                byte[] outOptionValues = BitConverter.GetBytes(0);
                 server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                 server.IOControl(IOControlCode.KeepAliveValues, inOptionValues, outOptionValues);
 
