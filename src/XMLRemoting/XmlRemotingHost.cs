@@ -218,8 +218,7 @@ namespace GalroTor.XMLRemoting
                 if (buffer.Length == terminator) { buffer = new byte[0]; }
                 else
                 {
-                    int len = buffer.Length - terminator + 1;
-                    if (buffer.Length - terminator < len) { len = buffer.Length - terminator; }
+                    int len = buffer.Length - terminator;
                     if (len > 0)
                     {
                         byte[] newbuffer = new byte[len];
